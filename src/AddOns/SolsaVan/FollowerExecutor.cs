@@ -183,7 +183,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
         public int ScaleQuantity(int leaderQuantity)
         {
-            if (tab.Method == SizingMethod.SameContract) return leaderQuantity;
+            if (tab.Method == CopyMethod.ExactQuantity) return leaderQuantity;
             // The ratio scales the quantity with halves rounded away from zero, and the result is
             // at least 1. Example: 3 × 0.5 = 1.5 gives 2; 1 × 0.2 = 0.2 rounds to 0, which is
             // raised to 1.

@@ -465,15 +465,15 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		private void UpdateLicense()
 		{
 			LicenseStatus s = Licensing.Status;
-			// An empty message hides both the separator and the text. Any state other than Valid
+			// An empty message hides both the separator and the text. Any state other than Allowed
 			// shows semibold in the negative colour.
 			Visibility vis = s.Message.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 			licenseSep.Visibility = vis;
 			licenseText.Visibility = vis;
 			licenseText.Text = s.Message;
-			licenseText.FontWeight = s.State == LicenseState.Valid ? FontWeights.Normal : FontWeights.SemiBold;
+			licenseText.FontWeight = s.State == LicenseState.Allowed ? FontWeights.Normal : FontWeights.SemiBold;
 			Ui.Skin(licenseText, TextBlock.ForegroundProperty,
-				s.State == LicenseState.Valid ? "RkTextMuted" : "RkNegative");
+				s.State == LicenseState.Allowed ? "RkTextMuted" : "RkNegative");
 		}
 
 		// ---- Abas ----

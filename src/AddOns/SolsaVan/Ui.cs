@@ -273,7 +273,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		/// click may be null. In that case no handler is attached, and the caller can wire Click or
 		/// Command later.
 		/// </summary>
-		public static Button Button(string text, RoutedEventHandler click)
+		public static Button Button(string text, RoutedEventHandler click = null)
 		{
 			Button b = new Button { Content = text, Height = ControlHeight, Style = FlatButtonStyle };
 			if (click != null) b.Click += click;
