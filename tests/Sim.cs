@@ -93,6 +93,8 @@ namespace SolsaVan.Tests
             }
         }
 
+        protected static string LogText() { return string.Concat(Directory.GetFiles(Log.Folder).Select(File.ReadAllText)); }
+
         /// <summary>Gives the engine time to do what it should not do.</summary>
         protected static void Settle(int milliseconds = 700) { Thread.Sleep(milliseconds); }
     }
