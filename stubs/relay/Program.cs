@@ -19,7 +19,7 @@ var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls("http://127.0.0.1:" + port);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
-var relay = new Relay();
+var relay = new Relay(app.Lifetime.ApplicationStopping);
 app.UseWebSockets();
 app.Map("/ws", relay.Accept);
 app.MapGet("/license", (HttpRequest request) => Results.Json(new
@@ -35,7 +35,11 @@ sealed class Relay
     private const int BacklogSize = 1000;
     private readonly ConcurrentDictionary<string, Peer> peers = new ConcurrentDictionary<string, Peer>();
     private readonly ConcurrentDictionary<string, Queue<KeyValuePair<long, string>>> backlogs = new ConcurrentDictionary<string, Queue<KeyValuePair<long, string>>>();
+    private readonly CancellationToken stopping;
     private long seq;
+
+    /// <summary>Stopping ends every open socket, so the clients notice the restart at once.</summary>
+    public Relay(CancellationToken stopping) { this.stopping = stopping; }
 
     public string Epoch { get; } = Guid.NewGuid().ToString("N");
 
@@ -59,7 +63,7 @@ sealed class Relay
         try
         {
             string text;
-            while ((text = await peer.Receive()) != null) await Route(id, JsonNode.Parse(text) as JsonObject);
+            while ((text = await peer.Receive(stopping)) != null) await Route(id, JsonNode.Parse(text) as JsonObject);
         }
         catch (Exception e) when (e is WebSocketException || e is OperationCanceledException || e is System.Text.Json.JsonException) { }
         finally
@@ -128,14 +132,14 @@ sealed class Peer
     }
 
     /// <summary>The next whole text message, or null once the client closed.</summary>
-    public async Task<string> Receive()
+    public async Task<string> Receive(CancellationToken stopping)
     {
         var buffer = new byte[16 * 1024];
         using var message = new MemoryStream();
         WebSocketReceiveResult result;
         do
         {
-            result = await Socket.ReceiveAsync(buffer, CancellationToken.None);
+            result = await Socket.ReceiveAsync(buffer, stopping);
             if (result.MessageType == WebSocketMessageType.Close) return null;
             message.Write(buffer, 0, result.Count);
         }
