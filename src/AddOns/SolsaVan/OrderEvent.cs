@@ -2,7 +2,8 @@
  * What travels from a leader to its followers: one leader action (OrderEvent) or the leader's net
  * position per contract (PositionSnapshot). Both go through the relay as JSON, so they keep public
  * setters and a parameterless constructor for JavaScriptSerializer; Json holds the one serializer
- * the add-on uses, Time the clock the messages are stamped with.
+ * the add-on uses, Time the clock the messages are stamped with, Product the host version the relay
+ * is told.
  */
 using System;
 using System.Collections.Generic;

@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 	/// <summary>One tab: a contract, where its orders come from, and who copies them.</summary>
 	public class InstrumentTab : Notifier
 	{
-		private string instrument = "", leaderAccount, windowId;
+		private string instrument = "", leaderAccount;
 		private TabMode mode;
 		private CopyMethod method;
 		private bool receiveRemote = true;
@@ -54,7 +54,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 		/// <summary>Made once per tab and kept; the workspace and the executors key on it.</summary>
 		public string Id { get; set; } = Guid.NewGuid().ToString("N");
-		public string WindowId { get { return windowId; } set { Set(ref windowId, value, "WindowId"); } }
+		public string WindowId { get; set; }
 		/// <summary>When the owning window closed, in Unix ms; 0 while it is open.</summary>
 		public long ClosedAt { get; set; }
 		/// <summary>The contract's full name; "" when cleared.</summary>
