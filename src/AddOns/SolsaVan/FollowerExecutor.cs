@@ -821,7 +821,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			return string.IsNullOrEmpty(Licensing.Status.Message) ? "licença inválida" : Licensing.Status.Message;
 		}
 
-		private static bool IsBuy(OrderAction action)
+		internal static bool IsBuy(OrderAction action)
 		{
 			return action == OrderAction.Buy || action == OrderAction.BuyToCover;
 		}

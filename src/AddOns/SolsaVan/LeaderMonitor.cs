@@ -130,11 +130,10 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		// A sell while long or a buy while short goes against the position as it stands now.
 		private bool Closes(Order order)
 		{
-			bool buys = order.OrderAction == OrderAction.Buy || order.OrderAction == OrderAction.BuyToCover;
 			int net;
 			lock (account.Positions)
 				net = account.Positions.Where(p => p.Instrument == order.Instrument).Select(Signed).FirstOrDefault();
-			return buys ? net < 0 : net > 0;
+			return FollowerExecutor.IsBuy(order.OrderAction) ? net < 0 : net > 0;
 		}
 
 		private static int Signed(Position p)
