@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns.SolsaVan;
@@ -159,8 +160,8 @@ namespace SolsaVan.Tests
             Assert.Equal(OrderState.Cancelled, resting.OrderState);
             Assert.All(SettingsStore.Load().Tabs.SelectMany(t => t.Followers), r => Assert.False(r.Enabled));
 
-            Order whileLocked = Place(follower, OrderAction.Buy, 1, OrderType.Limit, 4900);
-            WaitFor(() => whileLocked.OrderState == OrderState.Cancelled, "a new order cancelled while locked");
+            List<Order> whileLocked = Enumerable.Range(0, 8).Select(_ => Place(follower, OrderAction.Buy, 1, OrderType.Limit, 4900)).ToList();
+            WaitFor(() => whileLocked.All(o => o.OrderState == OrderState.Cancelled), "every new order cancelled while locked");
 
             guarded.MaxDailyLoss = 1000;
             guarded.Enabled = true;

@@ -193,14 +193,18 @@ namespace NinjaTrader.Cbi
                     Orders.Add(order);
                 }
                 RaiseOrder(order, ErrorCode.NoError, "");
+                // An order cancelled on its Submitted update stays cancelled: it moves on only while still Submitted.
                 string refusal = StopRefusal(order);
+                lock (Orders)
+                {
+                    if (order.OrderState != OrderState.Submitted) continue;
+                    order.OrderState = refusal != null ? OrderState.Rejected : OrderState.Working;
+                }
                 if (refusal != null)
                 {
-                    lock (Orders) order.OrderState = OrderState.Rejected;
                     RaiseOrder(order, ErrorCode.OrderRejected, refusal);
                     continue;
                 }
-                lock (Orders) order.OrderState = OrderState.Working;
                 RaiseOrder(order, ErrorCode.NoError, "");
                 FillIfReached(order);
             }
