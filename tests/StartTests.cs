@@ -19,14 +19,16 @@ namespace SolsaVan.Tests
         }
 
         [Fact]
-        public void HostStartedOnASettingsFileCopiesAndSaveAndApplyReappliesAnEdit()
+        public void HostStartedOnASettingsFileWithoutRelayCopiesAndSaveAndApplyReappliesAnEdit()
         {
             Account leader = NewAccount(), follower = NewAccount();
             Place(leader, OrderAction.Buy, 2);
             Place(follower, OrderAction.Buy, 2);
-            SettingsStore.Save(new AppSettings { Tabs = { LocalTab(leader, Row(follower)) }, RelayUrl = closedRelay });
+            SettingsStore.Save(new AppSettings { Tabs = { LocalTab(leader, Row(follower)) }, RelayUrl = "" });
 
             ReplicadorHost.Start();
+            Assert.Equal(LicenseState.Pending, Licensing.Status.State);
+            Assert.Contains("nenhum servidor", Licensing.Status.Message);
             Place(leader, OrderAction.Sell, 1, OrderType.Limit, 5010);
             WaitFor(() => Copies(follower).Count == 1, "the copy");
 

@@ -74,7 +74,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 	/// <summary>Asks the relay server, over HTTP, for this ID's licence: GET /license on the relay's host with the
 	/// ID and secret in the headers RelayClient uses, answered {"state": "Allowed" | "Pending" | "Expired", "message": "…"}.
-	/// Asked again every few minutes; while it asks, or when the server can't be reached, the state is Pending.</summary>
+	/// Asked again every few minutes; while it asks, when the server can't be reached, or when no relay address is set, the state is Pending.</summary>
 	internal sealed class RelayLicenseProvider : ILicenseProvider
 	{
 		private static readonly TimeSpan Interval = TimeSpan.FromMinutes(5);
@@ -89,6 +89,14 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public void Start(Identity identity, AppSettings settings)
 		{
 			this.identity = identity;
+			// A machine that only copies locally has no relay address: nothing is asked, and the licence stays Pending.
+			if (string.IsNullOrWhiteSpace(settings.RelayUrl))
+			{
+				Status = new LicenseStatus(LicenseState.Pending, "Licença: nenhum servidor de licença configurado");
+				var handler = StatusChanged;
+				if (handler != null) handler();
+				return;
+			}
 			url = LicenseUrl(settings.RelayUrl);
 			timer = new Timer(_ => Check(), null, TimeSpan.Zero, Interval);
 		}
