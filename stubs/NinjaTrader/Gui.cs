@@ -2,6 +2,9 @@
 // platform's code; only the members SolsaVan calls. WPF does not run on this machine: these types
 // only let the add-on's window code compile.
 using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Linq;
@@ -68,6 +71,27 @@ namespace NinjaTrader.Gui.Tools
     }
 
     public class NTMenuItem : MenuItem { }
+}
+
+namespace NinjaTrader.Gui
+{
+    /// <summary>The platform's main window, whose menus add-ons find by automation ID.</summary>
+    public class ControlCenter : Tools.NTWindow
+    {
+        /// <summary>The first element in the window's logical tree with that automation ID, or null.</summary>
+        public DependencyObject FindFirst(string automationId) { return Find(this, automationId); }
+
+        private static DependencyObject Find(DependencyObject element, string automationId)
+        {
+            if (AutomationProperties.GetAutomationId(element) == automationId) return element;
+            foreach (DependencyObject child in LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>())
+            {
+                DependencyObject found = Find(child, automationId);
+                if (found != null) return found;
+            }
+            return null;
+        }
+    }
 }
 
 namespace NinjaTrader.Gui.Chart

@@ -5,6 +5,7 @@
  */
 using System;
 using System.Windows;
+using NinjaTrader.Gui;
 using NinjaTrader.Gui.Tools;
 
 namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
@@ -30,7 +31,9 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 		protected override void OnWindowCreated(Window window)
 		{
-			NTMenuItem menu = LogicalTreeHelper.FindLogicalNode(window, "ControlCenterMenuItemNew") as NTMenuItem;
+			ControlCenter controlCenter = window as ControlCenter;
+			if (controlCenter == null) return;
+			NTMenuItem menu = controlCenter.FindFirst("ControlCenterMenuItemNew") as NTMenuItem;
 			if (menu == null) return;
 			newMenu = menu;
 			openItem = new NTMenuItem { Header = "SolsaVan" };
@@ -40,7 +43,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 		protected override void OnWindowDestroyed(Window window)
 		{
-			if (openItem == null || Window.GetWindow(newMenu) != window) return;
+			if (openItem == null || !(window is ControlCenter)) return;
 			newMenu.Items.Remove(openItem);
 			newMenu = openItem = null;
 		}
