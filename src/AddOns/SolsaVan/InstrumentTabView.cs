@@ -845,12 +845,15 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			if (!accountNames.SequenceEqual(leaderChoices))
 			{
 				// Clearing the items drops the combo's selection, and the two-way binding would
-				// write that to tab.LeaderAccount; the name saved before clearing is selected
-				// again after refilling.
+				// write that to tab.LeaderAccount and re-enter this method through OnTabChanged; so
+				// the binding is lifted while refilling, the name saved before clearing is selected
+				// again, and the binding is set back on the unchanged tab.
 				string previousLeaderChoice = tab.LeaderAccount;
+				BindingOperations.ClearBinding(leaderCombo, Selector.SelectedItemProperty);
 				leaderChoices.Clear();
 				foreach (string name in accountNames) leaderChoices.Add(name);
 				leaderCombo.SelectedItem = previousLeaderChoice;
+				leaderCombo.SetBinding(Selector.SelectedItemProperty, Ui.TwoWay("LeaderAccount", tab));
 			}
 
 			// locais: todas menos a líder; remoto: todas.
