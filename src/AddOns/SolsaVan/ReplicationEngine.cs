@@ -148,8 +148,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
             // Reconcile and a queued audit on each tick.
             int auditMs = Math.Max(1, settings.AuditSeconds) * 1000;
             // Reconcile runs directly on the timer thread, and only the audit goes through the
-            // worker.
-            auditTimer = new Timer(_ => { Reconcile(); if (settings.AuditSeconds > 0) work.Add(() => Audit(false)); }, null, auditMs, auditMs);
+            // worker; a tick still running when Dispose completes the work collection drops it.
+            auditTimer = new Timer(_ => { Reconcile(); if (settings.AuditSeconds > 0) try { work.Add(() => Audit(false)); } catch (InvalidOperationException) {} }, null, auditMs, auditMs);
             remoteTimer = new Timer(_ => RemoteTick(), null, 2000, 2000);
             riskTimer = new Timer(_ => RiskTick(), null, RiskCheckMs, RiskCheckMs);
             // Convert late copies on a short timer; every fourth pass also audits divergent rows.
