@@ -144,10 +144,11 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		private async Task RunAsync(CancellationToken ct)
 		{
 			// Backoff: failures wait 1, 2, 4, 8, 16, then 30 seconds every time after; a
-			// successful connect resets it to 1.
+			// connection that stayed up longer than 30 seconds resets it to 1.
 			var delay = TimeSpan.FromSeconds(1);
 			while (!ct.IsCancellationRequested)
 			{
+				DateTime connectedAt = DateTime.MaxValue;
 				try
 				{
 					// A new ClientWebSocket per attempt, because an instance cannot be connected
@@ -172,7 +173,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 					await socket.ConnectAsync(new Uri(serverUrl), ct).ConfigureAwait(false);
 					if (StatusChanged != null) StatusChanged("Conectado");
 					lastError = null; // re-log if the same failure happens again later
-					delay = TimeSpan.FromSeconds(1);
+					connectedAt = DateTime.UtcNow;
 
 					// Sends the backlog before reading, so messages still under the age bound go
 					// out right after reconnecting.
@@ -184,6 +185,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 					if (StatusChanged != null)
 						StatusChanged("Desconectado: " + Friendly(ex));
 				}
+				catch (Exception) { /* Dispose cancelled the connect or the read: the loop ends below */ }
 				finally
 				{
 					// Guarded because a concurrent Dispose() aborts this instance from another thread.
@@ -193,6 +195,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 				if (ct.IsCancellationRequested)
 					break;
+				// A server that accepts and then closes at once keeps the backoff growing.
+				if (DateTime.UtcNow - connectedAt > TimeSpan.FromSeconds(30)) delay = TimeSpan.FromSeconds(1);
 				try { await Task.Delay(delay, ct).ConfigureAwait(false); }
 				catch (OperationCanceledException) { break; }
 				// Example: after a 16-second wait, the next is min(30, 32) = 30 seconds.
