@@ -427,11 +427,13 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			TextBlock t = new TextBlock
 			{
 				Text = hint, IsHitTestVisible = false, VerticalAlignment = VerticalAlignment.Center,
-				Margin = new Thickness(8, 0, 0, 0), FontFamily = box.FontFamily
+				Margin = new Thickness(8, 0, 0, 0), FontFamily = box.FontFamily,
+				Visibility = string.IsNullOrEmpty(box.Text) ? Visibility.Visible : Visibility.Collapsed
 			};
 			Skin(t, TextBlock.ForegroundProperty, "RkTextMuted");
-			// Visibility is recomputed on every text change: the hint shows when the text is empty
-			// or null and hides as soon as one character is typed.
+			// Visibility is set from the text the box already holds and recomputed on every text
+			// change: the hint shows when the text is empty or null and hides as soon as one
+			// character is typed.
 			box.TextChanged += (s, e) => t.Visibility = string.IsNullOrEmpty(box.Text) ? Visibility.Visible : Visibility.Collapsed;
 			g.Children.Add(t);
 			return g;
