@@ -171,7 +171,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// RequiredLeftHeight again.
 			content.SizeChanged += (s, e) => { if (e.HeightChanged && MinimumSizeChanged != null) MinimumSizeChanged(); };
 			Border left = new Border { BorderThickness = new Thickness(0, 0, 1, 0), Child = leftScroll };
-			Ui.Skin(left, Border.BorderBrushProperty, "RkBorder");
+			Ui.Skin(left, Border.BorderBrushProperty, Theme.Border);
 
 			content.Children.Add(Ui.Label("Instrumento", 12));
 			instrumentSelector.Height = 28;
@@ -254,7 +254,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// FlattenTab and SyncPositions act at once with no confirmation, unlike removing a
 			// remote target.
 			Button flatten = Ui.Button("Zerar tudo", (s, e) => engine.FlattenTab(tab));
-			Ui.Skin(flatten, Control.ForegroundProperty, "RkNegative");
+			Ui.Skin(flatten, Control.ForegroundProperty, Theme.Negative);
 			flatten.ToolTip = "Executa na hora (sem confirmação): cancela as ordens e zera a posição da líder (abas Locais), das contas ligadas e dos seguidores remotos";
 			content.Children.Add(flatten);
 			Button sync = Ui.Button("Sincronizar posições", (s, e) => engine.SyncPositions(tab));
@@ -332,7 +332,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			emptyText.Text = "Nenhuma conta conectada. Conecte-se a uma conexão no Control Center.";
 			emptyText.HorizontalAlignment = HorizontalAlignment.Center;
 			emptyText.VerticalAlignment = VerticalAlignment.Center;
-			Ui.Skin(emptyText, TextBlock.ForegroundProperty, "RkTextMuted");
+			Ui.Skin(emptyText, TextBlock.ForegroundProperty, Theme.TextMuted);
 			accountHost.Children.Add(emptyText);
 			SetRow(accountHost, 1);
 			grid.Children.Add(accountHost);
@@ -417,7 +417,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// Sem barra de rolagem horizontal: as colunas se ajustam à largura disponível.
 			grid.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
 			grid.Columns.Add(Ui.LedColumn("On", "Enabled", "Ligar/desligar a replicação nesta conta",
-				"Divergent", "Fora de sincronia: a posição desta conta é diferente da líder. Zere a conta (✕) ou use Sincronizar posições.", "RkCaution"));
+				"Divergent", "Fora de sincronia: a posição desta conta é diferente da líder. Zere a conta (✕) ou use Sincronizar posições.", Theme.Caution));
 			// Long account names are trimmed with an ellipsis, and the tooltip shows the full
 			// name.
 			DataGridTextColumn accountColumn = Ui.TextColumn("Conta", "Account", 140, null, true);
@@ -694,7 +694,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			grid.VerticalAlignment = VerticalAlignment.Top;
 			grid.ItemsSource = targets;
 			grid.Columns.Add(Ui.LedColumn("On", "Enabled", "Enviar ordens para este seguidor",
-				"Unreachable", "Ligado, mas offline: não recebe as ordens enquanto estiver offline", "RkNegative"));
+				"Unreachable", "Ligado, mas offline: não recebe as ordens enquanto estiver offline", Theme.Negative));
 			DataGridTextColumn idColumn = Ui.TextColumn("ID remoto", "RemoteId", 190, null, true);
 			// A monospaced font keeps the ID characters aligned.
 			idColumn.FontFamily = new FontFamily("Consolas");
@@ -896,7 +896,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// The brush is re-applied only when the sign changes.
 			if (sign == pnlTotalSign) return;
 			pnlTotalSign = sign;
-			Ui.Skin(pnlTotal, TextBlock.ForegroundProperty, sign > 0 ? "RkPositive" : sign < 0 ? "RkNegative" : "RkText");
+			Ui.Skin(pnlTotal, TextBlock.ForegroundProperty, sign > 0 ? Theme.Positive : sign < 0 ? Theme.Negative : Theme.Text);
 		}
 
 		/// <summary>

@@ -130,7 +130,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			};
 
 			DockPanel main = new DockPanel();
-			main.SetResourceReference(Control.ForegroundProperty, "RkText");
+			main.SetResourceReference(Control.ForegroundProperty, Theme.Text);
 			main.SetResourceReference(Panel.BackgroundProperty, "BackgroundMainWindow");
 			UIElement status = BuildStatusBar();
 			DockPanel.SetDock(status, Dock.Bottom);
@@ -396,11 +396,11 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		{
 			// LastChildFill is false so conn, added last, stays left while the button docks right.
 			DockPanel bar = new DockPanel { Height = 34, LastChildFill = false };
-			Ui.Skin(bar, Panel.BackgroundProperty, "RkSurface");
+			Ui.Skin(bar, Panel.BackgroundProperty, Theme.Surface);
 			Border barRoot = new Border { BorderThickness = new Thickness(0, 1, 0, 0), Child = bar };
-			Ui.Skin(barRoot, Border.BorderBrushProperty, "RkBorder");
+			Ui.Skin(barRoot, Border.BorderBrushProperty, Theme.Border);
 
-			Ui.Skin(relayText, TextBlock.ForegroundProperty, "RkText");
+			Ui.Skin(relayText, TextBlock.ForegroundProperty, Theme.Text);
 
 			// Opens the settings dialog modally, owned by this window.
 			Button licButton = Ui.Button("⚙  Configurações", (s, e) =>
@@ -418,7 +418,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			conn.Children.Add(relayText);
 
 			Border sep = new Border { Width = 1, Height = 16, Margin = new Thickness(16, 0, 16, 0), VerticalAlignment = VerticalAlignment.Center };
-			Ui.Skin(sep, Border.BackgroundProperty, "RkBorder");
+			Ui.Skin(sep, Border.BackgroundProperty, Theme.Border);
 			conn.Children.Add(sep);
 			conn.Children.Add(Ui.Muted("Meu ID"));
 			TextBlock idText = new TextBlock
@@ -431,7 +431,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 				Cursor = System.Windows.Input.Cursors.Hand,
 				ToolTip = "Clique para copiar"
 			};
-			Ui.Skin(idText, TextBlock.ForegroundProperty, "RkText");
+			Ui.Skin(idText, TextBlock.ForegroundProperty, Theme.Text);
 			// Clipboard failures are ignored. The tooltip confirms the copy and resets on mouse
 			// leave.
 			idText.MouseLeftButtonUp += (s, e) =>
@@ -451,7 +451,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			licenseSep.Height = 16;
 			licenseSep.Margin = new Thickness(16, 0, 16, 0);
 			licenseSep.VerticalAlignment = VerticalAlignment.Center;
-			Ui.Skin(licenseSep, Border.BackgroundProperty, "RkBorder");
+			Ui.Skin(licenseSep, Border.BackgroundProperty, Theme.Border);
 			conn.Children.Add(licenseSep);
 			licenseText.VerticalAlignment = VerticalAlignment.Center;
 			conn.Children.Add(licenseText);
@@ -473,7 +473,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			licenseText.Text = s.Message;
 			licenseText.FontWeight = s.State == LicenseState.Allowed ? FontWeights.Normal : FontWeights.SemiBold;
 			Ui.Skin(licenseText, TextBlock.ForegroundProperty,
-				s.State == LicenseState.Allowed ? "RkTextMuted" : "RkNegative");
+				s.State == LicenseState.Allowed ? Theme.TextMuted : Theme.Negative);
 		}
 
 		// ---- Abas ----
@@ -726,7 +726,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			{
 				relayText.Text = "Relay: " + status;
 				relayLed.SetResourceReference(Shape.FillProperty,
-					status == "Conectado" ? "RkPositive" : status.StartsWith("Desconectado") ? "RkNegative" : "RkNeutral");
+					status == "Conectado" ? Theme.Positive : status.StartsWith("Desconectado") ? Theme.Negative : Theme.Neutral);
 			});
 		}
 	}

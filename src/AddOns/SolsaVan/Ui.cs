@@ -234,7 +234,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public static TextBlock Label(string text, double top = 12)
 		{
 			TextBlock l = new TextBlock { Text = text, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, top, 0, 5) };
-			Skin(l, TextBlock.ForegroundProperty, "RkText");
+			Skin(l, TextBlock.ForegroundProperty, Theme.Text);
 			return l;
 		}
 
@@ -245,7 +245,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public static TextBlock SectionTitle(string text)
 		{
 			TextBlock l = new TextBlock { Text = text, FontWeight = FontWeights.SemiBold, FontSize = 13, VerticalAlignment = VerticalAlignment.Center };
-			Skin(l, TextBlock.ForegroundProperty, "RkText");
+			Skin(l, TextBlock.ForegroundProperty, Theme.Text);
 			return l;
 		}
 
@@ -255,7 +255,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public static TextBlock Muted(string text)
 		{
 			TextBlock l = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center };
-			Skin(l, TextBlock.ForegroundProperty, "RkTextMuted");
+			Skin(l, TextBlock.ForegroundProperty, Theme.TextMuted);
 			return l;
 		}
 
@@ -265,7 +265,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public static TextBlock Caption(string text)
 		{
 			TextBlock l = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 4, 0, 0) };
-			Skin(l, TextBlock.ForegroundProperty, "RkTextMuted");
+			Skin(l, TextBlock.ForegroundProperty, Theme.TextMuted);
 			return l;
 		}
 
@@ -430,7 +430,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 				Margin = new Thickness(8, 0, 0, 0), FontFamily = box.FontFamily,
 				Visibility = string.IsNullOrEmpty(box.Text) ? Visibility.Visible : Visibility.Collapsed
 			};
-			Skin(t, TextBlock.ForegroundProperty, "RkTextMuted");
+			Skin(t, TextBlock.ForegroundProperty, Theme.TextMuted);
 			// Visibility is set from the text the box already holds and recomputed on every text
 			// change: the hint shows when the text is empty or null and hides as soon as one
 			// character is typed.
@@ -445,7 +445,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		public static TextBlock Link(string text, Action click)
 		{
 			TextBlock t = new TextBlock { Text = text, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center };
-			Skin(t, TextBlock.ForegroundProperty, "RkAccentText");
+			Skin(t, TextBlock.ForegroundProperty, Theme.AccentText);
 			t.MouseEnter += (s, e) => t.TextDecorations = TextDecorations.Underline;
 			t.MouseLeave += (s, e) => t.TextDecorations = null;
 			// The action runs on the left button's release. click must not be null, or the handler
@@ -510,9 +510,9 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			};
 			// The alternate row color is a theme resource as well, so the stripes follow a theme
 			// change too.
-			Skin(g, DataGrid.AlternatingRowBackgroundProperty, "RkAltRow");
-			Skin(g, Control.BorderBrushProperty, "RkBorder");
-			Skin(g, Control.ForegroundProperty, "RkText");
+			Skin(g, DataGrid.AlternatingRowBackgroundProperty, Theme.AltRow);
+			Skin(g, Control.BorderBrushProperty, Theme.Border);
+			Skin(g, Control.ForegroundProperty, Theme.Text);
 			// Buttons and checkboxes inside cell templates have no style of their own, so they
 			// pick up these implicit styles from the grid's resources.
 			UseCellStyles(g);
@@ -541,13 +541,13 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			int first = System.Windows.Controls.Grid.GetColumn(presenter) + System.Windows.Controls.Grid.GetColumnSpan(presenter);
 			if (first >= host.ColumnDefinitions.Count) return;
 			Border fill = new Border();
-			Skin(fill, Border.BackgroundProperty, "RkSurface");
+			Skin(fill, Border.BackgroundProperty, Theme.Surface);
 			// The left and bottom edges continue the header's own borders; the negative margin
 			// lays the left edge over the last header's right one.
 			Border corner = new Border { Tag = "rkHeaderCorner", Child = fill, IsHitTestVisible = false,
 				BorderThickness = new Thickness(1, 0, 0, 1), Margin = new Thickness(-1, 0, 0, 0) };
-			Skin(corner, Border.BackgroundProperty, "RkSurface");
-			Skin(corner, Border.BorderBrushProperty, "RkBorder");
+			Skin(corner, Border.BackgroundProperty, Theme.Surface);
+			Skin(corner, Border.BorderBrushProperty, Theme.Border);
 			// The corner is inserted first among the host's children, but ZIndex 1 still draws it
 			// above children left at 0. It ignores hits, so it never takes clicks from the header
 			// row.
@@ -576,7 +576,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
 		/// <summary>An on/off column drawn as a colored status dot, with an optional warning color and tooltip.</summary>
 		public static DataGridTemplateColumn LedColumn(string header, string path, string tooltip,
-			string warnPath = null, string warnTooltip = null, string warnColor = "RkCaution")
+			string warnPath = null, string warnTooltip = null, string warnColor = Theme.Caution)
 		{
 			// The warning look: the dot and its glow take the warning color.
 			string warn = warnPath == null ? "" :
