@@ -11,7 +11,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 {
 	internal static class Log
 	{
-		private const int KeepDays = 60;
+		public const int KeepDays = 60;
 		private const string Prefix = "SolsaVan-";
 		private static readonly object Gate = new object();
 		private static string prunedDay;   // folder and day of the last pruning

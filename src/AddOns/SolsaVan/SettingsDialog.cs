@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
             logRow.Children.Add(openLogs);
             logRow.Children.Add(Ui.Caption(
                 "Um arquivo por dia com todas as ordens da líder, cópias e execuções. " +
-                "Mantidos " + 60 + " dias."));
+                "Mantidos " + Log.KeepDays + " dias."));
             panel.Children.Add(logRow);
 
             panel.Children.Add(Ui.Label("ID remoto desta máquina", 16));
