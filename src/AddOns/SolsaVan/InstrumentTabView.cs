@@ -174,7 +174,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			Ui.Skin(left, Border.BorderBrushProperty, Theme.Border);
 
 			content.Children.Add(Ui.Label("Instrumento", 12));
-			instrumentSelector.Height = 28;
+			instrumentSelector.Height = Ui.ControlHeight;
 			instrumentSelector.Instrument = string.IsNullOrEmpty(tab.Instrument) ? null : Instrument.GetInstrument(tab.Instrument);
 			instrumentSelector.InstrumentChanged += (s, e) =>
 			{
@@ -188,7 +188,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			content.Children.Add(instrumentSelector);
 
 			content.Children.Add(Ui.Label("Origem das ordens", 12));
-			UniformGrid modeButtons = new UniformGrid { Columns = 2, Height = 28 };
+			UniformGrid modeButtons = new UniformGrid { Columns = 2, Height = Ui.ControlHeight };
 			// GroupName includes the tab Id because WPF groups radio buttons by name across the
 			// same window; without it, the Local/Remote pairs of several tabs would uncheck one
 			// another.
