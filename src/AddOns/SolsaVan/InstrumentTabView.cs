@@ -967,8 +967,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			{
 				// com o último preço de LivePrices quando disponível:
 				double last;
-				double bid;
-				double pnl = LivePrices.TryGet(position.Instrument, out last, out bid)
+				double age;
+				double pnl = LivePrices.TryGet(position.Instrument, out last, out age)
 					? position.GetUnrealizedProfitLoss(PerformanceUnit.Currency, last)
 					: position.GetUnrealizedProfitLoss(PerformanceUnit.Currency, 0);
 				// A NaN or infinite result, and any exception from the calculation, is shown as 0.
