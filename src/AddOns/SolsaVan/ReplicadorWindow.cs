@@ -403,15 +403,15 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			Ui.Skin(relayText, TextBlock.ForegroundProperty, Theme.Text);
 
 			// Opens the settings dialog modally, owned by this window.
-			Button licButton = Ui.Button("⚙  Configurações", (s, e) =>
+			Button settingsButton = Ui.Button("⚙  Configurações", (s, e) =>
 			{
 				SettingsDialog dialog = new SettingsDialog { Owner = this };
 				dialog.ShowDialog();
 			});
-			licButton.Height = 26;
-			licButton.Margin = new Thickness(0, 0, 8, 0);
-			DockPanel.SetDock(licButton, Dock.Right);
-			bar.Children.Add(licButton);
+			settingsButton.Height = 26;
+			settingsButton.Margin = new Thickness(0, 0, 8, 0);
+			DockPanel.SetDock(settingsButton, Dock.Right);
+			bar.Children.Add(settingsButton);
 
 			StackPanel conn = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(14, 0, 0, 0) };
 			conn.Children.Add(relayLed);
