@@ -197,7 +197,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
                     // A leader whose account cannot be found gets no monitor now; a later
                     // Reconcile tries again.
                     var account = FollowerExecutor.FindAccount(name);
-                    if (account != null) { string gone = name; monitors[name] = new LeaderMonitor(account, ev => OnLeaderEvent(gone, ev)); }
+                    if (account != null) monitors[name] = new LeaderMonitor(account, ev => OnLeaderEvent(name, ev));
                 }
                 foreach (string name in settings.Tabs.SelectMany(t => t.Followers).Select(r => r.Account).Distinct())
                 {
@@ -831,15 +831,15 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
                     // Disabled rows are never marked divergent.
                     if (!row.Enabled) { row.Divergent = false; continue; }
                     var account = FollowerExecutor.FindAccount(row.Account);
-                    var engineInstrument = executor.MapInstrument(tab.Instrument);
-                    if (account == null || engineInstrument == null) continue;
+                    var followerInstrument = executor.MapInstrument(tab.Instrument);
+                    if (account == null || followerInstrument == null) continue;
                     // Expected is signed: if ScaleQuantity(3) returns 2 for a leader at -3 and the
                     // row is reversed, expected is 2 * -1 * -1 = 2, a long position of 2.
                     int expected = leaderQuantity == 0 ? 0 : executor.ScaleQuantity(Math.Abs(leaderQuantity)) * Math.Sign(leaderQuantity) * (row.Reverse ? -1 : 1);
                     int actual = 0;
                     lock (account.Positions)
                     {
-                        var p = account.Positions.FirstOrDefault(x => x.Instrument == engineInstrument);
+                        var p = account.Positions.FirstOrDefault(x => x.Instrument == followerInstrument);
                         // Actual is the signed net of the first position found on the mapped
                         // contract: long is positive, short is negative, flat is 0.
                         if (p != null && p.MarketPosition != MarketPosition.Flat) actual = p.MarketPosition == MarketPosition.Long ? p.Quantity : -p.Quantity;
@@ -852,7 +852,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
                         if (cancelled > 0) Log.Info(row.Account + ": " + cancelled + " ordem(ns) pendente(s) cuja ordem da líder já executou foram canceladas antes de sincronizar");
                         // SyncTo gets both signed sizes and decides the order that takes the
                         // position from actual to expected.
-                        executor.SyncTo(engineInstrument, actual, expected);
+                        executor.SyncTo(followerInstrument, actual, expected);
                     }
                 }
             }
