@@ -377,7 +377,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
             // size. Example: 3 → 1 is allowed; 3 → -1 and 0 → 2 are blocked (Sign(0) is 0, which
             // differs from Sign(2)).
             if (target != 0 // reduzir ou zerar não abre posição; só ampliar ou inverter é bloqueado
-                && !(System.Math.Sign(target) == System.Math.Sign(current) && System.Math.Abs(target) < System.Math.Abs(current))
+                && !(Math.Sign(target) == Math.Sign(current) && Math.Abs(target) < Math.Abs(current))
                 && !Licensing.CanOpen)
             {
                 row.Status = "Bloqueada: " + LicenseMessage();
@@ -421,17 +421,17 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		{
 			// Fill ids are expected as "order:suffix"; "abc:2" adds to key "abc". Ids with no
 			// colon or with a colon first are ignored, as is any id already noted.
-			string id = ev.LeaderOrderId ?? "", key = id;
+			string id = ev.LeaderOrderId ?? "";
 			int colon = id.LastIndexOf(':');
 			if (colon <= 0 || !notedFills.Add(id)) return;
-			key = id.Substring(0, colon);
-			int f;
-			leaderFilled.TryGetValue(key, out f);
-			leaderFilled[key] = f + ev.Quantity;
-			int q;
+			string key = id.Substring(0, colon);
+			int filled;
+			leaderFilled.TryGetValue(key, out filled);
+			leaderFilled[key] = filled + ev.Quantity;
+			int ordered;
 			// The time is set once, when the fills first reach the ordered quantity; with no
 			// leaderQty yet, Submit sets it later.
-			if (leaderQty.TryGetValue(key, out q) && f + ev.Quantity >= q && !leaderFilledAt.ContainsKey(key))
+			if (leaderQty.TryGetValue(key, out ordered) && filled + ev.Quantity >= ordered && !leaderFilledAt.ContainsKey(key))
 				leaderFilledAt[key] = DateTime.UtcNow;
 		}
 
@@ -453,9 +453,9 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 				int rest = o.Quantity - o.Filled;
 				if (o.OrderState == OrderState.Cancelled && rest > 0 && row.Enabled)
 				{
-					Order m = account.CreateOrder(o.Instrument, o.OrderAction, OrderType.Market, OrderEntry.Automated,
+					Order market = account.CreateOrder(o.Instrument, o.OrderAction, OrderType.Market, OrderEntry.Automated,
 						TimeInForce.Day, rest, 0, 0, "", CopyName("Mercado"), Core.Globals.MaxDate, null);
-					Send(account, m);
+					Send(account, market);
 					Ok();
 					Log.Info(row.Account + ": cópia não executou em " + seconds + " s; enviada a mercado " + o.OrderAction + " " + o.Instrument.FullName + " x" + rest);
 				}
@@ -467,11 +467,11 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			foreach (KeyValuePair<string, Order> kv in copies.ToList())
 			{
 				if (converting.ContainsKey(kv.Key)) continue;
-				DateTime t;
+				DateTime filledAt;
 				// Only copies whose leader fully filled at least `seconds` ago qualify. Example:
 				// seconds = 2 and the leader filled at t, so the cancel is sent on the first call
 				// after t + 2.
-				if (!leaderFilledAt.TryGetValue(kv.Key, out t) || (now - t).TotalSeconds < seconds) continue;
+				if (!leaderFilledAt.TryGetValue(kv.Key, out filledAt) || (now - filledAt).TotalSeconds < seconds) continue;
 				if (Order.IsTerminalState(kv.Value.OrderState)) { Forget(kv.Key); continue; } // o mercado já levou
 				// The copy is recorded as converting before Cancel, so the first phase picks it up
 				// even when the cancel lands at once.
@@ -493,8 +493,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			foreach (KeyValuePair<string, string> kv in ocoOf)
 			{
 				if (kv.Key == leaderOrderId || kv.Value != oco || !copies.ContainsKey(kv.Key)) continue;
-				int q, f;
-				if (leaderQty.TryGetValue(kv.Key, out q) && leaderFilled.TryGetValue(kv.Key, out f) && f >= q)
+				int ordered, filled;
+				if (leaderQty.TryGetValue(kv.Key, out ordered) && leaderFilled.TryGetValue(kv.Key, out filled) && filled >= ordered)
 					return true;
 			}
 			return false;
@@ -807,7 +807,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		private void Send(Account account, Order order)
 		{
 			account.Submit(new[] { order });
-			recentSends.Add(new KeyValuePair<NinjaTrader.Cbi.Order, DateTime>(order, DateTime.UtcNow)); // alguns eventos chegam antes do retorno do Submit
+			recentSends.Add(new KeyValuePair<Order, DateTime>(order, DateTime.UtcNow)); // alguns eventos chegam antes do retorno do Submit
 		}
 
 		private void SkipClosing(OrderEvent ev)
