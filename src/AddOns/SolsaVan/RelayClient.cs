@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 {
 	/// <summary>
-	/// WebSocket connection to the SolsaVan relay (design §7.3, §9.2). Runs on background
+	/// WebSocket connection to the SolsaVan relay. Runs on background
 	/// threads only. Reconnects with backoff and resumes via X-RK-Epoch / X-RK-Since.
 	/// </summary>
 	internal sealed class RelayClient : IDisposable
@@ -70,8 +70,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 		/// <summary>Fired on a background thread. args: (kind, sender account id, data).</summary>
 		public event Action<string, string, Dictionary<string, object>> MessageReceived;
 
-		/// <summary>Fired once per connection with the self-MDPs currently live on another machine (design §6.4.2):
-		/// our concurrent-replicas predictor must count those as well as this machine's own.</summary>
+		/// <summary>Fired on a background thread with the IDs, of those QueryPresence asked about, that the
+		/// relay reports connected.</summary>
 		public event Action<HashSet<string>> PresenceReceived;
 
 		/// <summary>Fired on a background thread with a short status label for the panel.</summary>
@@ -103,7 +103,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			catch { /* best effort */ }
 		}
 
-		/// <summary>Sends a typed message to the relay, addressed to the given self-account ids (design §9.1).
+		/// <summary>Sends a typed message to the relay, addressed to the given remote IDs.
 		/// Queued and delivered in order once connected.</summary>
 		public void Send(string kind, IEnumerable<string> to, object data)
 		{
@@ -111,7 +111,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// recipients.
 			string[] recipients = to.ToArray();
 			if (recipients.Length == 0)
-				return; // nobody to deliver to, so nobody can apply it: do not queue (design §7.4)
+				return; // nobody to deliver to, so nobody can apply it: do not queue
 			Enqueue(new Dictionary<string, object>
 			{
 				{ "kind", kind },
@@ -120,8 +120,8 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			});
 		}
 
-		/// <summary>Asks the server which of these tradable self-ids have a live NinjaTrader machine right now
-		/// (another machine's own strategy holds the MDP session). Dropped, not queued, while offline (design §6.4.2).</summary>
+		/// <summary>Asks the server which of these remote IDs have a machine connected right now.
+		/// Dropped, not queued, while offline.</summary>
 		public void QueryPresence(IEnumerable<string> ids)
 		{
 			string[] wanted = ids.ToArray();
@@ -190,7 +190,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 				{
 					// Guarded because a concurrent Dispose() aborts this instance from another thread.
 					try { if (socket != null) socket.Dispose(); }
-					catch { /* hecho para abortar por outro hilo: la próxima vuelta crea uno nuevo de todos modos */ }
+					catch { /* aborted from another thread: the next round makes a new one anyway */ }
 				}
 
 				if (ct.IsCancellationRequested)
@@ -257,9 +257,9 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// WebSocketException gets its specific wording.
 			if (message.Contains("403")) return "período de teste encerrado para este ID (fale com o suporte)";
 			if (ex is UriFormatException) return "endereço do servidor inválido";
-			if (ex is System.Net.WebSockets.WebSocketException wex
+			if (ex is WebSocketException wex
 				&& ex.InnerException == null
-				&& wex.WebSocketErrorCode == System.Net.WebSockets.WebSocketError.ConnectionClosedPrematurely)
+				&& wex.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely)
 				return "conexão perdida, reconectando"; // routine reconnect, not worth shouting about
 			// Network-level failures, either direct or wrapped one level down, map to a single
 			// "server down or no internet" label.
@@ -297,7 +297,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 				// connect sends X-RK-Since 42.
 				if (incomingEpoch != epoch)
 				{
-					// New authority instance: reset the resume position (design §9.1, §9.4).
+					// New relay epoch: reset the resume position.
 					epoch = incomingEpoch;
 					// The new epoch's position starts at the seq carried by hello, or 0 if it has
 					// none.
@@ -319,7 +319,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 			// replayed seq 10 is dropped and seq 11 is delivered and stored.
 			if (kind == "order")
 			{
-				// Duplicate suppression across a resume boundary (design §10.2).
+				// Duplicate suppression across a resume boundary.
 				if (seq <= lastSeq)
 					return;
 				lastSeq = seq;
