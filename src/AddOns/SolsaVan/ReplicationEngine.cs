@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Windows;
 using NinjaTrader.Cbi;
 
 namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
@@ -133,7 +132,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
 
         public string RelayStatus { get; private set; } = "Desligado";
         public event Action<string> RelayStatusChanged;
-        public readonly object Sync = new object();	//监视器
+        public readonly object Sync = new object();
 
         public ReplicationEngine(AppSettings settings, Identity identity)
         {
