@@ -843,7 +843,7 @@ namespace NinjaTrader.NinjaScript.AddOns.SolsaVan
         {
             // Any buy action becomes Sell and any sell action becomes Buy, so a short-specific
             // action is not kept.
-            action = (action == OrderAction.Buy || action == OrderAction.BuyToCover) ? OrderAction.Sell : OrderAction.Buy;
+            action = IsBuy(action) ? OrderAction.Sell : OrderAction.Buy;
             switch (type)
             {
                 case OrderType.Market:
